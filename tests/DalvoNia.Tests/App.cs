@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DalvoNia.Tests
+{
+    // MainForm uruchomiony jak w Program, sterowany przez wejście i wyjście zastępnika WebView2
+    sealed class App : IDisposable
+    {
+        public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
+        public static readonly string Opened = Path.Combine(Home, "opened");
+        private readonly BlockingCollection<string> input = new BlockingCollection<string>();
+        private readonly StringWriter output = new StringWriter();
+        public readonly MainForm Form;
+        public readonly NotifyIcon Tray;
+
+        static App()
+        {
+            // przeglądarka systemowa: zapisuje otwierane adresy
+            string bin = Path.Combine(Home, "bin"), open = Path.Combine(bin, "xdg-open");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(open, "#!/bin/sh\necho \"$1\" >> " + Opened + "\n");
+            Process.Start("chmod", "+x " + open).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        // każde uruchomienie we własnym wątku: Application.Exit kończy kolejkę komunikatów wątku
+        public static void Run(string settings, bool hidden, Action<App> test)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    using (var app = new App(settings, hidden)) test(app);
+                }
+                catch (Exception e) { error = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        public static void Run(Action<App> test)
+        {
+            Run("first_run_done=1", false, test);
+        }
+
+        private App(string settings, bool hidden)
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalvoNia");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "ustawienia.ini"), settings);
+            typeof(Settings).GetField("values", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            File.Delete(Opened);
+            Console.SetOut(output);
+            Console.SetIn(new Lines(input));
+            Form = new MainForm(hidden);
+            Tray = (NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            Form.Show();
+            WaitFor("navigate ");
+        }
+
+        public string Output { get { return output.ToString(); } }
+
+        // wiadomość strony (JSON) albo odnośnik, w który strona przechodzi
+        public void Page(string line)
+        {
+            input.Add(line);
+        }
+
+        public void Pump(Func<bool> done)
+        {
+            for (int i = 0; i < 500 && !done(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(done(), "czekano na stan; wyjście:\n" + Output);
+        }
+
+        public string WaitFor(string text)
+        {
+            Pump(() => Output.Contains(text));
+            return Output.Split('\n').First(l => l.Contains(text)).Trim();
+        }
+
+        // ostatnia linia "post" z odpowiedzią o danym id, po wysłaniu wiadomości
+        public string Call(string json, int id)
+        {
+            Page(json);
+            return WaitFor("post {\"id\":" + id + ",");
+        }
+
+        public ToolStripItem Item(string text)
+        {
+            var items = Tray.ContextMenuStrip.Items.Cast<ToolStripItem>().ToList();
+            items.AddRange(((ToolStripMenuItem)items[1]).DropDownItems.Cast<ToolStripItem>());
+            return items.First(i => i.Text.StartsWith(text));
+        }
+
+        public void TrayEvent(string method, EventArgs e)
+        {
+            typeof(NotifyIcon).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Tray, new object[] { e });
+        }
+
+        public static Form[] Balloons()
+        {
+            return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").ToArray();
+        }
+
+        public void Dispose()
+        {
+            foreach (var b in Balloons()) b.Dispose();
+            if (!Form.IsDisposed) Item("Zakończ program").PerformClick();
+            input.CompleteAdding();
+        }
+
+        private sealed class Lines : TextReader
+        {
+            private readonly BlockingCollection<string> lines;
+
+            public Lines(BlockingCollection<string> lines)
+            {
+                this.lines = lines;
+            }
+
+            public override string ReadLine()
+            {
+                string line;
+                return lines.TryTake(out line, -1) ? line : null;
+            }
+        }
+    }
+}
