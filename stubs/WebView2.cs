@@ -28,7 +28,7 @@ namespace Microsoft.Web.WebView2.Core
         public static Task<CoreWebView2Environment> CreateAsync(string browserFolder, string userDataFolder,
             CoreWebView2EnvironmentOptions options)
         {
-            return Task.Run(() => new CoreWebView2Environment());
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -152,10 +152,16 @@ namespace Microsoft.Web.WebView2.WinForms
             set { BackColor = value; }
         }
 
+        // gotowe w następnym obiegu pętli komunikatów okna, jak prawdziwy silnik
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            CoreWebView2 = new CoreWebView2(this);
-            return Task.CompletedTask;
+            var ready = new TaskCompletionSource<bool>();
+            BeginInvoke(new Action(() =>
+            {
+                CoreWebView2 = new CoreWebView2(this);
+                ready.SetResult(true);
+            }));
+            return ready.Task;
         }
     }
 }

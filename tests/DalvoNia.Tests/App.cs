@@ -23,12 +23,16 @@ namespace DalvoNia.Tests
 
         static App()
         {
-            // przeglądarka systemowa: zapisuje otwierane adresy
-            string bin = Path.Combine(Home, "bin"), open = Path.Combine(bin, "xdg-open");
-            Directory.CreateDirectory(bin);
-            File.WriteAllText(open, "#!/bin/sh\necho \"$1\" >> " + Opened + "\n");
-            Process.Start("chmod", "+x " + open).WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            // Mono uruchamia adres przekazany do Process.Start jak plik: w katalogu bieżącym leżą
+            // skrypty o nazwach adresów, które zapisują, że je otwarto
+            Environment.CurrentDirectory = Home;
+            foreach (string url in new[] { "https://example.org/a", "mailto:ala@example.org", "file:///etc/passwd" })
+            {
+                string path = Path.Combine(Home, url);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, "#!/bin/sh\necho " + url + " >> " + Opened + "\n");
+                Process.Start("chmod", "+x '" + path + "'").WaitForExit();
+            }
         }
 
         // każde uruchomienie we własnym wątku: Application.Exit kończy kolejkę komunikatów wątku
@@ -58,7 +62,7 @@ namespace DalvoNia.Tests
         {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalvoNia");
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "ustawienia.ini"), settings);
+            if (settings != null) File.WriteAllText(Path.Combine(dir, "ustawienia.ini"), settings);
             typeof(Settings).GetField("values", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             File.Delete(Opened);
             Console.SetOut(output);
@@ -112,14 +116,21 @@ namespace DalvoNia.Tests
             typeof(NotifyIcon).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Tray, new object[] { e });
         }
 
-        public static Form[] Balloons()
+        private static Form[] BalloonForms()
         {
             return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").ToArray();
         }
 
+        // dymki przy ikonie: "tytuł: treść"
+        public static string[] Balloons()
+        {
+            return BalloonForms().Select(f => f.GetType().GetField("title", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f) + ": " +
+                f.GetType().GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).ToArray();
+        }
+
         public void Dispose()
         {
-            foreach (var b in Balloons()) b.Dispose();
+            foreach (var b in BalloonForms()) b.Dispose();
             if (!Form.IsDisposed) Item("Zakończ program").PerformClick();
             input.CompleteAdding();
         }
