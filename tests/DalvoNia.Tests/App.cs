@@ -14,6 +14,7 @@ namespace DalvoNia.Tests
     // MainForm uruchomiony jak w Program, sterowany przez wejście i wyjście zastępnika WebView2
     sealed class App : IDisposable
     {
+        private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
         public static readonly string Opened = Path.Combine(Home, "opened");
         private readonly BlockingCollection<string> input = new BlockingCollection<string>();
@@ -23,15 +24,13 @@ namespace DalvoNia.Tests
 
         static App()
         {
-            // Mono uruchamia adres przekazany do Process.Start jak plik: w katalogu bieżącym leżą
-            // skrypty o nazwach adresów, które zapisują, że je otwarto
+            // Mono uruchamia adres z Process.Start jak plik: tu leżą skrypty o nazwach adresów
             Environment.CurrentDirectory = Home;
             foreach (string url in new[] { "https://example.org/a", "mailto:ala@example.org", "file:///etc/passwd" })
             {
-                string path = Path.Combine(Home, url);
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, "#!/bin/sh\necho " + url + " >> " + Opened + "\n");
-                Process.Start("chmod", "+x '" + path + "'").WaitForExit();
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Home, url)));
+                File.WriteAllText(url, "#!/bin/sh\necho " + url + " >> " + Opened + "\n");
+                Process.Start("chmod", "+x " + url).WaitForExit();
             }
         }
 
@@ -47,7 +46,6 @@ namespace DalvoNia.Tests
                 }
                 catch (Exception e) { error = e; }
             });
-            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
@@ -63,19 +61,22 @@ namespace DalvoNia.Tests
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalvoNia");
             Directory.CreateDirectory(dir);
             if (settings != null) File.WriteAllText(Path.Combine(dir, "ustawienia.ini"), settings);
-            typeof(Settings).GetField("values", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(Settings).GetField("values", Hidden).SetValue(null, null);
             File.Delete(Opened);
             Console.SetOut(output);
             Console.SetIn(new Lines(input));
             Form = new MainForm(hidden);
-            Tray = (NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            Tray = (NotifyIcon)typeof(MainForm).GetField("tray", Hidden).GetValue(Form);
             Form.Show();
             WaitFor("navigate ");
         }
 
-        public string Output { get { return output.ToString(); } }
+        public string Output
+        {
+            get { return output.ToString(); }
+        }
 
-        // wiadomość strony (JSON) albo odnośnik, w który strona przechodzi
+        // linia od strony: wiadomość (JSON) albo odnośnik
         public void Page(string line)
         {
             input.Add(line);
@@ -97,11 +98,13 @@ namespace DalvoNia.Tests
             return Output.Split('\n').First(l => l.Contains(text)).Trim();
         }
 
-        // ostatnia linia "post" z odpowiedzią o danym id, po wysłaniu wiadomości
+        // wynik odpowiedzi "post {"id":N,"result":...}" na wiadomość z id
         public string Call(string json, int id)
         {
             Page(json);
-            return WaitFor("post {\"id\":" + id + ",");
+            string post = WaitFor("post {\"id\":" + id + ",");
+            int at = post.IndexOf("\"result\":") + 9;
+            return post.Substring(at, post.Length - at - 1);
         }
 
         public ToolStripItem Item(string text)
@@ -113,24 +116,19 @@ namespace DalvoNia.Tests
 
         public void TrayEvent(string method, EventArgs e)
         {
-            typeof(NotifyIcon).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Tray, new object[] { e });
-        }
-
-        private static Form[] BalloonForms()
-        {
-            return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").ToArray();
+            typeof(NotifyIcon).GetMethod(method, Hidden).Invoke(Tray, new object[] { e });
         }
 
         // dymki przy ikonie: "tytuł: treść"
         public static string[] Balloons()
         {
-            return BalloonForms().Select(f => f.GetType().GetField("title", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f) + ": " +
-                f.GetType().GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).ToArray();
+            return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow")
+                .Select(f => f.GetType().GetField("title", Hidden).GetValue(f) + ": " + f.GetType().GetField("text", Hidden).GetValue(f))
+                .ToArray();
         }
 
         public void Dispose()
         {
-            foreach (var b in BalloonForms()) b.Dispose();
             if (!Form.IsDisposed) Item("Zakończ program").PerformClick();
             input.CompleteAdding();
         }

@@ -17,13 +17,6 @@ namespace DalvoNia.Tests
                 return key.GetValue("DalvoNia");
         }
 
-        // wynik z linii "post {"id":N,"result":...}"
-        private static string Result(string post)
-        {
-            int at = post.IndexOf("\"result\":") + 9;
-            return post.Substring(at, post.Length - at - 1);
-        }
-
         [Fact]
         public void StartShowsPageOfServerFromSettings()
         {
@@ -33,7 +26,7 @@ namespace DalvoNia.Tests
                 Assert.True(app.Form.Visible);
                 Assert.True(app.Tray.Visible);
                 Assert.Equal("{\"version\":\"1.1.1\",\"server\":\"http://127.0.0.1:8090/\"}",
-                    Result(app.Call("{\"cmd\":\"app_info\",\"id\":1}", 1)));
+                    app.Call("{\"cmd\":\"app_info\",\"id\":1}", 1));
             });
         }
 
@@ -94,14 +87,12 @@ namespace DalvoNia.Tests
                 app.Item("Zaraz wracam").PerformClick();
                 app.WaitFor("script window.talkSetStatus && window.talkSetStatus('away')");
 
-                string notify = "{\"cmd\":\"notify\",\"args\":{\"title\":\"" + new string('T', 70) + "\",\"body\":\"hej\"}}";
+                string notify = "{\"cmd\":\"notify\",\"args\":{\"title\":\"" + new string('T', 70) + "\",\"body\":\"hej\"},\"id\":";
                 app.Item("Wycisz").PerformClick();
-                app.Page(notify);
-                app.Call("{\"cmd\":\"app_info\",\"id\":1}", 1);
+                app.Call(notify + "1}", 1);
                 Assert.Empty(App.Balloons());
                 app.Item("Wycisz").PerformClick();
-                app.Page(notify);
-                app.Call("{\"cmd\":\"app_info\",\"id\":2}", 2);
+                app.Call(notify + "2}", 2);
                 Assert.Equal(new string('T', 60) + ": hej", Assert.Single(App.Balloons()));
                 app.TrayEvent("OnBalloonTipClicked", EventArgs.Empty);
                 app.WaitFor("script window.talkOpenLast && window.talkOpenLast()");
@@ -121,10 +112,10 @@ namespace DalvoNia.Tests
         {
             App.Run(app =>
             {
-                string secret = Result(app.Call("{\"cmd\":\"protect\",\"args\":{\"data\":\"żeton\"},\"id\":1}", 1));
+                string secret = app.Call("{\"cmd\":\"protect\",\"args\":{\"data\":\"żeton\"},\"id\":1}", 1);
                 Assert.DoesNotContain("żeton", secret);
-                Assert.Equal("\"żeton\"", Result(app.Call("{\"cmd\":\"unprotect\",\"args\":{\"data\":" + secret + "},\"id\":2}", 2)));
-                Assert.Equal("null", Result(app.Call("{\"cmd\":\"unprotect\",\"args\":{\"data\":\"AAAA\"},\"id\":3}", 3)));
+                Assert.Equal("\"żeton\"", app.Call("{\"cmd\":\"unprotect\",\"args\":{\"data\":" + secret + "},\"id\":2}", 2));
+                Assert.Equal("null", app.Call("{\"cmd\":\"unprotect\",\"args\":{\"data\":\"AAAA\"},\"id\":3}", 3));
 
                 Icon normal = app.Form.Icon;
                 app.Call("{\"cmd\":\"set_unread\",\"args\":{\"count\":3},\"id\":4}", 4);
