@@ -4,7 +4,7 @@ using System.IO;
 
 namespace DalvoNia
 {
-    // Prosty magazyn ustawień w %AppData%\DanbisTalk\ustawienia.ini (klucz=wartość)
+    // Prosty magazyn ustawień w %AppData%\DalvoNia\ustawienia.ini (klucz=wartość)
     static class Settings
     {
         private static readonly string Dir = Path.Combine(
