@@ -40,7 +40,7 @@ namespace DalvoNia
             Icon = iconNormal;
             MinimumSize = new Size(340, 480);
             StartPosition = FormStartPosition.Manual;
-            RestoreBounds_();
+            RestoreSavedBounds();
 
             web.Dock = DockStyle.Fill;
             web.DefaultBackgroundColor = Color.FromArgb(244, 246, 249);
@@ -86,7 +86,7 @@ namespace DalvoNia
 
         // ---------- okno: rozmiar/pozycja zapamiętywane ----------
 
-        private void RestoreBounds_()
+        private void RestoreSavedBounds()
         {
             var area = Screen.PrimaryScreen.WorkingArea;
             Size = new Size(1100, 720);
