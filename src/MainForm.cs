@@ -257,7 +257,7 @@ namespace DalvoNia
             string cmd = Convert.ToString(msg["cmd"]);
             Dictionary<string, object> args = msg.ContainsKey("args")
                 ? msg["args"] as Dictionary<string, object> : null;
-            Func<string, string> A = k => args != null && args.ContainsKey(k) && args[k] != null
+            Func<string, string> arg = k => args != null && args.ContainsKey(k) && args[k] != null
                 ? Convert.ToString(args[k]) : "";
 
             object result = null;
@@ -266,7 +266,7 @@ namespace DalvoNia
                 case "notify":
                     if (mutedUntil < DateTime.Now)
                     {
-                        string title = A("title"), body = A("body");
+                        string title = arg("title"), body = arg("body");
                         if (title.Length > 60) title = title.Substring(0, 60);
                         if (body.Length > 250) body = body.Substring(0, 250);
                         tray.ShowBalloonTip(6000, title, body.Length > 0 ? body : " ", ToolTipIcon.None);
@@ -276,7 +276,7 @@ namespace DalvoNia
                 case "set_unread":
                 {
                     int count;
-                    int.TryParse(A("count"), out count);
+                    int.TryParse(arg("count"), out count);
                     tray.Icon = count > 0 ? iconUnread : iconNormal;
                     Icon = count > 0 ? iconUnread : iconNormal;
                     tray.Text = count > 0 ? (Program.AppName + " – nieprzeczytane: " + count) : Program.AppName;
@@ -289,12 +289,12 @@ namespace DalvoNia
                     break;
 
                 case "open_external":
-                    OpenExternal(A("url"));
+                    OpenExternal(arg("url"));
                     break;
 
                 case "set_theme":
                 {
-                    bool dark = A("dark") == "True" || A("dark") == "true";
+                    bool dark = arg("dark") == "True" || arg("dark") == "true";
                     Native.DarkTitleBar(Handle, dark);
                     web.DefaultBackgroundColor = dark ? Color.FromArgb(23, 27, 34) : Color.FromArgb(244, 246, 249);
                     break;
@@ -304,14 +304,14 @@ namespace DalvoNia
                     try { result = Autostart.Enabled; } catch { result = false; }
                     break;
                 case "set_autostart":
-                    try { Autostart.Enabled = A("enabled") == "True" || A("enabled") == "true"; result = Autostart.Enabled; }
+                    try { Autostart.Enabled = arg("enabled") == "True" || arg("enabled") == "true"; result = Autostart.Enabled; }
                     catch { result = false; }
                     break;
 
                 case "protect":
                     try
                     {
-                        byte[] enc = ProtectedData.Protect(Encoding.UTF8.GetBytes(A("data")),
+                        byte[] enc = ProtectedData.Protect(Encoding.UTF8.GetBytes(arg("data")),
                             Encoding.UTF8.GetBytes("DalvoNia"), DataProtectionScope.CurrentUser);
                         result = Convert.ToBase64String(enc);
                     }
@@ -320,7 +320,7 @@ namespace DalvoNia
                 case "unprotect":
                     try
                     {
-                        byte[] enc = Convert.FromBase64String(A("data"));
+                        byte[] enc = Convert.FromBase64String(arg("data"));
                         byte[] plain = ProtectedData.Unprotect(enc,
                             Encoding.UTF8.GetBytes("DalvoNia"), DataProtectionScope.CurrentUser);
                         result = Encoding.UTF8.GetString(plain);
