@@ -99,7 +99,7 @@ namespace DalvoNia
                 int.TryParse(parts[0], out x) && int.TryParse(parts[1], out y) &&
                 int.TryParse(parts[2], out w) && int.TryParse(parts[3], out h))
             {
-                Rectangle r = new Rectangle(x, y, Math.Max(340, w), Math.Max(480, h));
+                Rectangle r = new Rectangle(x, y, Math.Max(MinimumSize.Width, w), Math.Max(MinimumSize.Height, h));
                 foreach (Screen sc in Screen.AllScreens)
                 {
                     if (sc.WorkingArea.IntersectsWith(r))
