@@ -44,7 +44,7 @@ namespace DalvoNia
             int v = dark ? 1 : 0;
             try
             {
-                // atrybut 20 (Win10 2004+/Win11); 19 to wcześniejsze internalne wersje
+                // atrybut 20 (Win10 2004+/Win11); 19 to wcześniejsze wersje testowe
                 if (DwmSetWindowAttribute(hwnd, 20, ref v, sizeof(int)) != 0)
                     DwmSetWindowAttribute(hwnd, 19, ref v, sizeof(int));
             }
